@@ -120,8 +120,9 @@ namespace PelteNia
                         return;
                     }
 
-                    // Read right after the command with no wait for the file; a missing file
+                    // Waits for the command to write the file; one still missing after the wait
                     // throws and ends the run through the catch.
+                    Common.WaitForFile(drainagePath);
                     ImportDrainageFromXML(drainagePath);
                     if (this.backgroundWorker.CancellationPending)
                     {

@@ -171,11 +171,6 @@ namespace PelteNia
 					InsertCellString("D1", "Part Description", row, 2U, sst);
 					InsertCellString("E1", "Part Size Name", row, 2U, sst);
 
-					row = new X.Row();
-					row.RowIndex = 2U;
-					sd.Append(row);
-					row.Height = 20;
-					row.CustomHeight = true;
 					// Data starts at row 2, directly under the header row.
 					uint lCur = 2U;
 					foreach (var p in App.structureItems)
@@ -221,11 +216,6 @@ namespace PelteNia
 					InsertCellString("D1", "Length", row, 2U, sst);
 					InsertCellString("E1", "Type", row, 2U, sst);
 
-					row = new X.Row();
-					row.RowIndex = 2U;
-					sd.Append(row);
-					row.Height = 20;
-					row.CustomHeight = true;
 					lCur = 2U;
 					foreach (var p in App.pipeItems)
 					{
@@ -880,18 +870,9 @@ namespace PelteNia
 					string stopCol = GetNextColumn(lastCol);
 					uint sheetId = 1U;
 
-					WorksheetPart wsp = workbookpart.AddNewPart<WorksheetPart>();
-					wsp.Worksheet = new Worksheet();
-					X.Columns columns = new X.Columns();
-					wsp.Worksheet.Append(columns);
-					SheetData sd = new SheetData();
-					wsp.Worksheet.Append(sd);
-					X.Sheet sheet = new X.Sheet();
-					sheet.Id = workbookpart.GetIdOfPart(wsp);
-					sheet.SheetId = sheetId;
-					sheet.Name = "Drainage_" + sheetId;
-					sheets.Append(sheet);
-					AddHeaders(locations, sd, sst);
+					X.Columns columns;
+					SheetData sd;
+					WorksheetPart wsp = AddDrainageSheet(workbookpart, sheets, sheetId, locations, sst, out columns, out sd);
 					sheetId++;
 
 					// Structure data begins below the three header rows.
@@ -987,7 +968,9 @@ namespace PelteNia
 						if (rowIndex > 54U)
 						{
 							FinishSheet(lastCol, stopCol, columns, sd, wsp, sst);
-							rowIndex = 1U;
+							wsp = AddDrainageSheet(workbookpart, sheets, sheetId, locations, sst, out columns, out sd);
+							sheetId++;
+							rowIndex = 4U;
 						}
 					}
 
@@ -1001,6 +984,27 @@ namespace PelteNia
 				}
 			}
 			catch { }
+		}
+
+		/// <summary>
+		/// Starts the worksheet Drainage_sheetId with its columns, its sheet data and the three
+		/// header rows.
+		/// </summary>
+		private static WorksheetPart AddDrainageSheet(WorkbookPart workbookpart, Sheets sheets, uint sheetId, Dictionary<string, string> locations, SharedStringTable sst, out X.Columns columns, out SheetData sd)
+		{
+			WorksheetPart wsp = workbookpart.AddNewPart<WorksheetPart>();
+			wsp.Worksheet = new Worksheet();
+			columns = new X.Columns();
+			wsp.Worksheet.Append(columns);
+			sd = new SheetData();
+			wsp.Worksheet.Append(sd);
+			X.Sheet sheet = new X.Sheet();
+			sheet.Id = workbookpart.GetIdOfPart(wsp);
+			sheet.SheetId = sheetId;
+			sheet.Name = "Drainage_" + sheetId;
+			sheets.Append(sheet);
+			AddHeaders(locations, sd, sst);
+			return wsp;
 		}
 
 		/// <summary>
