@@ -66,8 +66,7 @@ namespace Autodesk.AutoCAD.Interop
 
             MethodInfo function = loaded.SelectMany(a => a.GetTypes())
                 .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static))
-                .FirstOrDefault(m => m.GetCustomAttribute<LispFunctionAttribute>() != null
-                    && m.GetCustomAttribute<LispFunctionAttribute>().GlobalName.Equals(name, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(m => m.GetCustomAttributes<LispFunctionAttribute>().Any(f => f.GlobalName.Equals(name, StringComparison.OrdinalIgnoreCase)));
             if (function == null)
                 throw new InvalidOperationException("no function definition: " + name);
 
