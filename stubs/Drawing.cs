@@ -94,11 +94,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         Length2D = Number(p, "Length2D")
                     };
                     ReadPart(pipe, p);
-                    Structure end;
-                    if (structures.TryGetValue((string)p.Attribute("Start") ?? string.Empty, out end))
-                        pipe.StartStructureId = new ObjectId(end);
-                    if (structures.TryGetValue((string)p.Attribute("End") ?? string.Empty, out end))
-                        pipe.EndStructureId = new ObjectId(end);
+                    Structure attached;
+                    if (structures.TryGetValue((string)p.Attribute("Start") ?? string.Empty, out attached))
+                        pipe.StartStructureId = new ObjectId(attached);
+                    if (structures.TryGetValue((string)p.Attribute("End") ?? string.Empty, out attached))
+                        pipe.EndStructureId = new ObjectId(attached);
                     network.pipeIds.Add(new ObjectId(pipe));
                 }
                 networkIds.Add(new ObjectId(network));
