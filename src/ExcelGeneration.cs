@@ -286,7 +286,7 @@ namespace PelteNia
 					workbookpart.Workbook.Save();
 				}
 			}
-			catch { }
+			catch { throw; }
 		}
 
 		/// <summary>
@@ -885,7 +885,7 @@ namespace PelteNia
 						string description = si.description;
 						// The diameter comes from the first pipe starting at the structure. If
 						// there is none, it comes from a pipe ending there. If neither exists it
-						// stays 0, and the "header|0" key then has no column.
+						// stays 0, and no diameter column is counted.
 						double diameter = 0;
 						if (pipes.Count > 0)
 							diameter = pipes[0].diameter;
@@ -930,16 +930,17 @@ namespace PelteNia
 						// column where a count of 1 is written.
 						if (!si.end)
 						{
-							if (si.tertiary == string.Empty)
+							if (si.secondary == string.Empty)
 								InsertCellNumber(locations[si.header] + rowIndex, 1, row);
-							else if (si.secondary == string.Empty)
+							else if (si.tertiary == string.Empty)
 								InsertCellNumber(locations[si.header + "|" + si.secondary] + rowIndex, 1, row);
 							else
 								InsertCellNumber(locations[si.header + "|" + si.secondary + "|" + si.tertiary] + rowIndex, 1, row);
 						}
 						else
 						{
-							InsertCellNumber(locations[si.header + "|" + diameter] + rowIndex, 1, row);
+							if (diameter != 0)
+								InsertCellNumber(locations[si.header + "|" + diameter] + rowIndex, 1, row);
 							// Quantities are written only when both a target column and a non-zero
 							// amount are present. A type without an amount leaves the cell blank.
 							if (si.cyType != string.Empty && si.cy != 0)
@@ -983,7 +984,7 @@ namespace PelteNia
 					workbookpart.Workbook.Save();
 				}
 			}
-			catch { }
+			catch { throw; }
 		}
 
 		/// <summary>
@@ -1352,7 +1353,7 @@ namespace PelteNia
 				for (string col = "F"; col != lastCol; col = GetNextColumn(col))
 				{
 					// Subtotals cover data rows 4 to 55 only, leaving out the header rows.
-					InsertCellFormula(col + "56", "=SUM(" + col + "4:" + col + "55)", row);
+					InsertCellFormula(col + "56", "SUM(" + col + "4:" + col + "55)", row);
 				}
 
 				AddBlankCells(stopCol, 56, wsp, sst);
@@ -1388,7 +1389,7 @@ namespace PelteNia
 
 				for (string col = "G"; col != lastCol; col = GetNextColumn(col))
 				{
-					string formula = "=SUM(";
+					string formula = "SUM(";
 					for (uint sheetCount = 1; sheetCount < sheetId - 1; sheetCount++)
 					{
 						formula += "Drainage_" + sheetCount + "!" + col + "4:" + col + "55, ";

@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Xunit;
 
@@ -34,6 +36,28 @@ namespace PelteNia.Tests
                 Call("InsertCell", reference, new Cell { CellReference = reference }, row);
 
             Assert.Equal(new[] { "A5", "B5", "Z5", "AA5", "AB5" }, row.Elements<Cell>().Select(c => c.CellReference.Value));
+        }
+
+        [Fact]
+        public void Sheet_and_final_summaries_store_formulas_without_an_equals_sign()
+        {
+            using (var document = SpreadsheetDocument.Create(new MemoryStream(), DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                WorksheetPart wsp = document.AddWorkbookPart().AddNewPart<WorksheetPart>();
+                var columns = new Columns();
+                var sd = new SheetData();
+                wsp.Worksheet = new Worksheet(columns, sd);
+                var sst = new SharedStringTable();
+                Call("AddBlankRows", "H", 1U, sd, sst);
+
+                // The second Drainage_n sheet: H is the remarks column, I the stop column.
+                Call("FinishSheet", "H", "I", columns, sd, wsp, sst);
+                Call("AddTotalsRow", "H", 3U, sd, wsp, sst);
+
+                var formulas = sd.Descendants<Cell>().Where(c => c.CellFormula != null).ToDictionary(c => c.CellReference.Value, c => c.CellFormula.Text);
+                Assert.Equal("SUM(G4:G55)", formulas["G56"]);
+                Assert.Equal("SUM(Drainage_1!G4:G55, G4:G55)", formulas["G57"]);
+            }
         }
     }
 }

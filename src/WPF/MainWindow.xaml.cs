@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -39,8 +40,8 @@ namespace PelteNia
 
         private void btnDrainage_Click(object sender, RoutedEventArgs e)
         {
-            // This counts all rows, checked or not.
-            if (lvDrawings.Items.Count == 0)
+            // Only checked rows count as selected.
+            if (!lvDrawings.Items.Cast<ListViewFileItem>().Any(a => a.Checked))
             {
                 MessageBox.Show(this, "No drawing files selected.  Please add drawing files and try again.", "No Drawings Selected", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
@@ -157,7 +158,7 @@ namespace PelteNia
         /// </summary>
         private void btnAnalysis_Click(object sender, RoutedEventArgs e)
         {
-            if (lvDrawings.Items.Count == 0)
+            if (!lvDrawings.Items.Cast<ListViewFileItem>().Any(a => a.Checked))
             {
                 MessageBox.Show(this, "No drawing files selected.  Please add drawing files and try again.", "No Drawings Selected", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
