@@ -93,20 +93,10 @@ namespace PelteNia
 					borders1.Append(border1);
 					border1 = new X.Border();
 					borders1.Append(border1);
-					// border2 to border5 are all the same object as border1, so border 1 ends up
-					// with thin lines on all four sides.
-					X.Border border2 = border1;
-					X.TopBorder TopBorder = new X.TopBorder { Style = X.BorderStyleValues.Thin };
-					border2.TopBorder = TopBorder;
-					X.Border border3 = border1;
-					X.LeftBorder LeftBorder = new X.LeftBorder { Style = X.BorderStyleValues.Thin };
-					border3.LeftBorder = LeftBorder;
-					X.Border border4 = border1;
-					X.RightBorder RightBorder = new X.RightBorder { Style = X.BorderStyleValues.Thin };
-					border4.RightBorder = RightBorder;
-					X.Border border5 = border1;
-					X.BottomBorder BottomBorder = new X.BottomBorder { Style = X.BorderStyleValues.Thin };
-					border5.BottomBorder = BottomBorder;
+					border1.TopBorder = new X.TopBorder { Style = X.BorderStyleValues.Thin };
+					border1.LeftBorder = new X.LeftBorder { Style = X.BorderStyleValues.Thin };
+					border1.RightBorder = new X.RightBorder { Style = X.BorderStyleValues.Thin };
+					border1.BottomBorder = new X.BottomBorder { Style = X.BorderStyleValues.Thin };
 
 					//cellFormats
 					X.CellFormats cellFormat1 = new X.CellFormats() { Count = 1U };
@@ -132,9 +122,7 @@ namespace PelteNia
 					cf.FontId = 1U;
 					cf.FillId = 0U;
 					cf.BorderId = 1U;
-					X.CellFormat cellFormat2 = cf;
-					X.Alignment Alignment1 = new X.Alignment() { Vertical = X.VerticalAlignmentValues.Center };
-					cellFormat2.Alignment = Alignment1;
+					cf.Alignment = new X.Alignment() { Vertical = X.VerticalAlignmentValues.Center };
 					//3
 					cf = new X.CellFormat();
 					cellFormat1.Append(cf);
@@ -142,9 +130,7 @@ namespace PelteNia
 					cf.FontId = 1U;
 					cf.FillId = 0U;
 					cf.BorderId = 1U;
-					X.CellFormat cellFormat3 = cf;
-					X.Alignment Alignment2 = new X.Alignment() { TextRotation = 90U };
-					cellFormat3.Alignment = Alignment2;
+					cf.Alignment = new X.Alignment() { TextRotation = 90U };
 					//4
 					cf = new X.CellFormat();
 					cellFormat1.Append(cf);
