@@ -10,8 +10,8 @@ namespace PelteNia
 
 	/// <summary>
 	/// Builds the two drainage workbooks from App.structureItems, App.pipeItems and the catalog
-	/// categories. Every step is wrapped in an empty catch, so a failure leaves a partial workbook
-	/// or none, and nothing is reported to the caller.
+	/// categories. Most steps inside an export are wrapped in empty catches, so a failure in one
+	/// leaves that part of the sheet unfinished; any other failure reaches the caller.
 	/// </summary>
 	internal static class ExcelGeneration
 	{
