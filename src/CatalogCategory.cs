@@ -123,7 +123,7 @@ namespace PelteNia
                         {
                             // Every filter of a secondary must occur. A secondary with no filters
                             // matches any name.
-                            bool found = true; ;
+                            bool found = true;
 
                             foreach (String filter in cfs.filters)
                             {

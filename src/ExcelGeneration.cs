@@ -32,7 +32,7 @@ namespace PelteNia
 				using (var document = SpreadsheetDocument.Create(excelPath, SpreadsheetDocumentType.Workbook))
 				{
 					WorkbookPart workbookpart = document.AddWorkbookPart();
-					workbookpart.Workbook = new DocumentFormat.OpenXml.Spreadsheet.Workbook();
+					workbookpart.Workbook = new Workbook();
 					var workbook = workbookpart.Workbook;
 					var sstpart = workbookpart.AddNewPart<SharedStringTablePart>();
 					var sst = new SharedStringTable();
@@ -408,7 +408,7 @@ namespace PelteNia
 		/// append; for example, with 5 entries the new string gets "5". The lookup is a linear scan
 		/// of the table.
 		/// </summary>
-		private static string InsertString(string text, DocumentFormat.OpenXml.Spreadsheet.SharedStringTable sst)
+		private static string InsertString(string text, SharedStringTable sst)
 		{
 			try
 			{
@@ -755,7 +755,7 @@ namespace PelteNia
 				using (var document = SpreadsheetDocument.Create(excelPath, SpreadsheetDocumentType.Workbook))
 				{
 					WorkbookPart workbookpart = document.AddWorkbookPart();
-					workbookpart.Workbook = new DocumentFormat.OpenXml.Spreadsheet.Workbook();
+					workbookpart.Workbook = new Workbook();
 					var workbook = workbookpart.Workbook;
 					var sstpart = workbookpart.AddNewPart<SharedStringTablePart>();
 					var sst = new SharedStringTable();
