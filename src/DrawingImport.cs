@@ -107,10 +107,10 @@ namespace PelteNia
                     backgroundWorker.ReportProgress((int)(10.0 + 80.0 * (fileCount / (double)totalFiles)), "Parsing Drainage Info (" + fileCount + "/" + totalFiles + "): \n" + file);
 
                     var pathFile = file.Replace("\\", "\\\\");
-                    var lsbDrainagePath = drainagePath.Replace("\\", "\\\\");
+                    var lispDrainagePath = drainagePath.Replace("\\", "\\\\");
                     // The command takes the drawing path and the XML output path; the trailing
                     // space submits it like pressing Enter.
-                    acadDoc.SendCommand("( PELTELINDrainage \"" + pathFile + "\" \"" + lsbDrainagePath + "\" ) ");
+                    acadDoc.SendCommand("( PELTELINDrainage \"" + pathFile + "\" \"" + lispDrainagePath + "\" ) ");
                     app.WindowState = AcWindowState.acMin;
                     app.Visible = false;
 
