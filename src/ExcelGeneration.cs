@@ -67,17 +67,13 @@ namespace PelteNia
 					//0
 					X.Font font1 = new X.Font();
 					fonts1.Append(font1);
-					X.FontName fontName1 = new X.FontName() { Val = "Arial" };
-					font1.FontName = fontName1;
-					X.FontSize fontSize1 = new X.FontSize() { Val = 9D };
-					font1.FontSize = fontSize1;
+					font1.FontName = new X.FontName() { Val = "Arial" };
+					font1.FontSize = new X.FontSize() { Val = 9D };
 					//1
 					font1 = new X.Font();
 					fonts1.Append(font1);
-					fontName1 = new X.FontName() { Val = "Arial" };
-					font1.FontName = fontName1;
-					fontSize1 = new X.FontSize() { Val = 9D };
-					font1.FontSize = fontSize1;
+					font1.FontName = new X.FontName() { Val = "Arial" };
+					font1.FontSize = new X.FontSize() { Val = 9D };
 					font1.Bold = new X.Bold();
 
 					//fills
@@ -777,17 +773,13 @@ namespace PelteNia
 					//0
 					X.Font font1 = new X.Font();
 					fonts1.Append(font1);
-					X.FontName fontName1 = new X.FontName() { Val = "PELTELIN Mono Bold" };
-					font1.FontName = fontName1;
-					X.FontSize fontSize1 = new X.FontSize() { Val = 9D };
-					font1.FontSize = fontSize1;
+					font1.FontName = new X.FontName() { Val = "PELTELIN Mono Bold" };
+					font1.FontSize = new X.FontSize() { Val = 9D };
 					//1
 					font1 = new X.Font();
 					fonts1.Append(font1);
-					fontName1 = new X.FontName() { Val = "PELTELIN Mono Bold" };
-					font1.FontName = fontName1;
-					fontSize1 = new X.FontSize() { Val = 9D };
-					font1.FontSize = fontSize1;
+					font1.FontName = new X.FontName() { Val = "PELTELIN Mono Bold" };
+					font1.FontSize = new X.FontSize() { Val = 9D };
 					font1.Bold = new X.Bold();
 
 					//fills
