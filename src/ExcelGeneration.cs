@@ -95,25 +95,25 @@ namespace PelteNia
 					border1.BottomBorder = new X.BottomBorder { Style = X.BorderStyleValues.Thin };
 
 					//cellFormats
-					X.CellFormats cellFormat1 = new X.CellFormats() { Count = 1U };
-					stylesheet.Append(cellFormat1);
+					X.CellFormats cellFormats1 = new X.CellFormats() { Count = 1U };
+					stylesheet.Append(cellFormats1);
 					//0
 					X.CellFormat cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 0U;
 					cf.FillId = 0U;
 					cf.BorderId = 0U;
 					//1
 					cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 1U;
 					cf.FillId = 0U;
 					cf.BorderId = 1U;
 					//2
 					cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 1U;
 					cf.FillId = 0U;
@@ -121,7 +121,7 @@ namespace PelteNia
 					cf.Alignment = new X.Alignment() { Vertical = X.VerticalAlignmentValues.Center };
 					//3
 					cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 1U;
 					cf.FillId = 0U;
@@ -129,7 +129,7 @@ namespace PelteNia
 					cf.Alignment = new X.Alignment() { TextRotation = 90U };
 					//4
 					cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 0U;
 					cf.FillId = 0U;
@@ -801,25 +801,25 @@ namespace PelteNia
 					border1.BottomBorder = new X.BottomBorder { Style = X.BorderStyleValues.Thin };
 
 					//cellFormats
-					X.CellFormats cellFormat1 = new X.CellFormats() { Count = 1U };
-					stylesheet.Append(cellFormat1);
+					X.CellFormats cellFormats1 = new X.CellFormats() { Count = 1U };
+					stylesheet.Append(cellFormats1);
 					//0
 					X.CellFormat cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 0U;
 					cf.FillId = 0U;
 					cf.BorderId = 0U;
 					//1
 					cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 1U;
 					cf.FillId = 0U;
 					cf.BorderId = 1U;
 					//2
 					cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 1U;
 					cf.FillId = 0U;
@@ -827,7 +827,7 @@ namespace PelteNia
 					cf.Alignment = new X.Alignment() { Vertical = X.VerticalAlignmentValues.Center };
 					//3
 					cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 1U;
 					cf.FillId = 0U;
@@ -835,7 +835,7 @@ namespace PelteNia
 					cf.Alignment = new X.Alignment() { TextRotation = 90U };
 					//4
 					cf = new X.CellFormat();
-					cellFormat1.Append(cf);
+					cellFormats1.Append(cf);
 					cf.NumberFormatId = 0U;
 					cf.FontId = 0U;
 					cf.FillId = 0U;
